@@ -26,27 +26,11 @@ internal sealed class CountingReadStream : FileStream
         return n;
     }
 
-    public override int Read(Span<byte> buffer)
-    {
-        var n = base.Read(buffer);
-        if (n > 0)
-            _onRead(n);
-        return n;
-    }
-
     public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
     {
-        // The array overload goes through the Memory overload on the base class, so each read is
-        // counted only here and never twice.
-        var n = await base.ReadAsync(buffer.AsMemory(offset, count), cancellationToken).ConfigureAwait(false);
-        if (n > 0)
-            _onRead(n);
-        return n;
-    }
-
-    public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
-    {
-        var n = await base.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
+        // A stream derived from FileStream sends its Span and Memory reads to these array
+        // overloads, so each read is counted here and never twice.
+        var n = await base.ReadAsync(buffer, offset, count, cancellationToken).ConfigureAwait(false);
         if (n > 0)
             _onRead(n);
         return n;

@@ -221,7 +221,7 @@ internal static class ReceiverPage
         const res = await fetch({{JsonSerializer.Serialize(savePc)}}, { method: 'POST', cache: 'no-store' });
         const data = await res.json();
         if (data.ok) {
-          showSaved(data.path);
+          showSaved(data.saved);
         } else {
           note('Save failed: ' + (data.error || res.status));
         }

@@ -569,8 +569,7 @@ public sealed class TransferServer : IDisposable
                 return Results.File(bytes, contentType, downloadName, enableRangeProcessing: false);
             }
             return Results.File(
-                new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete,
-                               64 * 1024, FileOptions.SequentialScan),
+                new CountingReadStream(path, n => AddBytesSent(session, n)),
                 contentType,
                 downloadName,
                 enableRangeProcessing: false);
@@ -970,10 +969,17 @@ public sealed class TransferServer : IDisposable
 
     private static IResult HandleBrandMark()
     {
+#if WINDOWS
         var info = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/app-icon.png"));
         if (info?.Stream is null)
             return Results.NotFound();
         using var stream = info.Stream;
+#else
+        // No WPF here: the same file is embedded in the assembly.
+        using var stream = typeof(TransferServer).Assembly.GetManifestResourceStream("DropToPhone.Assets.app-icon.png");
+        if (stream is null)
+            return Results.NotFound();
+#endif
         using var copy = new MemoryStream();
         stream.CopyTo(copy);
         return Results.File(copy.ToArray(), "image/png");
