@@ -34,6 +34,23 @@ public sealed class RuleTests(ServerFixture fixture)
     }
 
     [Fact]
+    public async Task VideoWithoutFfmpegIsRefused()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", fixture.Folder);
+        try
+        {
+            var (status, body) = await fixture.Drop(fixture.Write("old.wmv", "wmv"));
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Contains("needs ffmpeg", (string)body["error"]!);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
     public async Task WrongTokenReachesNothing()
     {
         await fixture.Drop(fixture.Write("secret.txt", "secret"));
