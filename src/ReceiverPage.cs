@@ -183,7 +183,7 @@ internal static class ReceiverPage
       savedActions.hidden = false;
       const place = path || 'Files · Downloads (this PC)';
       placeLabel.textContent = 'Saved to ' + place;
-      note('Saved “{{name}}” to ' + place + '. Next drop on the PC will appear here.');
+      note('Saved “' + {{JsonSerializer.Serialize(DropKinds.DisplayName(session.Items))}} + '” to ' + place + '. Next drop on the PC will appear here.');
     }
     async function clearDrop() {
       note('Clearing…');

@@ -471,7 +471,7 @@ public sealed class TransferServer : IDisposable
             {
                 drop = true,
                 preparing = false,
-                empty = true,
+                empty = false,
                 token = session.Token,
                 fileName = session.FileName,
                 displayName = DropKinds.DisplayName(session.Items),
@@ -725,12 +725,12 @@ public sealed class TransferServer : IDisposable
                 var dest = UniquePath(AppLog.SavedPhotosPath, fileName);
                 await using var output = new FileStream(dest, FileMode.CreateNew, FileAccess.Write, FileShare.None,
                                                         64 * 1024, FileOptions.Asynchronous);
+                saved.Add(dest);
                 await using var input = file.OpenReadStream();
                 var buffer = new byte[64 * 1024];
                 int read;
                 while ((read = await input.ReadAsync(buffer, context.RequestAborted)) > 0)
                     await output.WriteAsync(buffer.AsMemory(0, read), context.RequestAborted);
-                saved.Add(dest);
             }
             var names = saved.Select(path => Path.GetFileName(path) ?? "file").ToArray();
             var display = names.Length == 1 ? names[0] : $"{names.Length} files";

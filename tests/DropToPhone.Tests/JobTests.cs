@@ -35,6 +35,7 @@ public sealed class JobTests(ServerFixture fixture)
 
         var current = await fixture.Current();
         Assert.True((bool)current["drop"]!);
+        Assert.False((bool)current["empty"]!);
         Assert.Equal("report.pdf", (string)current["displayName"]!);
         Assert.Equal("file", (string)current["bundle"]!);
         Assert.Contains("report.pdf", await Http.GetStringAsync($"/d/{token}"));
