@@ -69,7 +69,7 @@ namespace DropToPhone {
             } catch (Exception exception) {
                 AppLog.Error("Server start failed", exception);
                 System.Windows.MessageBox.Show(
-                    "Could not start the local transfer server on port " + 17890 + ".\n\n" +
+                    "Could not start the local transfer server on port " + TransferServer.Port + ".\n\n" +
                     exception.Message + "\n\nLog: " + AppLog.FilePath,
                     "Casey's Drop to Phone", MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown();
