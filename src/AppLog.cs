@@ -40,10 +40,9 @@ namespace DropToPhone {
         private static void Write(string level, string message) {
             var line = $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff zzz} [{level}] {message}";
             Recent.Enqueue(line);
-            string trim;
             // Drops the oldest lines until at most MemoryLines (400) remain. A failed TryDequeue,
             // when another writer emptied the queue, ends the loop.
-            while (Recent.Count > MemoryLines && Recent.TryDequeue(out trim)) { }
+            while (Recent.Count > MemoryLines && Recent.TryDequeue(out _)) { }
             try {
                 Directory.CreateDirectory(DirectoryPath);
                 // The lock keeps lines from concurrent threads from interleaving. Any file error

@@ -552,7 +552,7 @@ public sealed class TransferServer : IDisposable
             AppLog.Warn("ServeFile source missing " + path);
             return Results.NotFound("The dropped file is no longer on disk.");
         }
-        if (string.IsNullOrEmpty((string?)context.Request.Headers.Range))
+        if (string.IsNullOrEmpty(context.Request.Headers.Range))
             AppLog.Info($"ServeFile ok name={downloadName} bytes={new FileInfo(path).Length}");
 
         context.Response.Headers.CacheControl = "no-store";
@@ -809,8 +809,8 @@ public sealed class TransferServer : IDisposable
                 return null;
             }
 
-            var expected = System.Text.Encoding.UTF8.GetBytes(session.Token);
-            var presented = System.Text.Encoding.UTF8.GetBytes(token);
+            var expected = Encoding.UTF8.GetBytes(session.Token);
+            var presented = Encoding.UTF8.GetBytes(token);
             if (expected.Length != presented.Length ||
                 !CryptographicOperations.FixedTimeEquals(expected, presented))
             {
@@ -852,7 +852,7 @@ public sealed class TransferServer : IDisposable
 
             if (path.Equals("/current", StringComparison.OrdinalIgnoreCase))
             {
-                if (!_currentDropReachedFromLan && session is not null)
+                if (!_currentDropReachedFromLan)
                     AppLog.Info($"LAN iPhone reached /current from {ip} token={session.Token}");
                 _currentDropReachedFromLan = true;
                 return;
